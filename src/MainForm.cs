@@ -56,7 +56,7 @@ public class MainForm : Form
             // The token goes in the query string, so it must be escaped; characters such as '+',
             // '/' or '=' would otherwise change its meaning.
             string url =
-                "https://www.portal-comercio.example/test/acceso/?access_token=" +
+                Program.urlServidor + "/test/acceso/?access_token=" +
                 Uri.EscapeDataString(accessToken);
 
             navegador.CoreWebView2.Navigate(url);

@@ -12,6 +12,8 @@ class Program
 {
     static string codigoVinculacion = "";
     static string accessToken = "";
+    internal static string urlServidor =
+        Environment.GetEnvironmentVariable("SERVIDOR_URL") ?? "https://www.portal-comercio.example";
     static string carpeta =
         Path.Combine(Environment.GetFolderPath(
             Environment.SpecialFolder.LocalApplicationData),
@@ -115,6 +117,8 @@ class Program
 
         byte[] firma = Firmar(mensaje);
 
+        Console.WriteLine("Firma verificada localmente: " + (VerificarFirma(mensaje, firma) ? "OK" : "ERROR"));
+
         Console.WriteLine("Mensaje firmado:");
         Console.WriteLine(mensaje);
         Console.WriteLine();
@@ -175,7 +179,7 @@ class Program
         try
         {
             var respuesta = await client.GetAsync(
-                "https://www.portal-comercio.example/test/api/dispositivos/desafio.php"
+                urlServidor + "/test/api/dispositivos/desafio.php"
             );
 
             // The body is read before the status check so error replies are also logged.
@@ -252,7 +256,7 @@ class Program
         try
         {
             var respuesta = await client.PostAsync(
-                "https://www.portal-comercio.example/test/api/dispositivos/verificar.php",
+                urlServidor + "/test/api/dispositivos/verificar.php",
                 contenido
             );
 
@@ -438,7 +442,7 @@ class Program
             Console.WriteLine("Registrando dispositivo...");
 
             var respuesta = await cliente.PostAsJsonAsync(
-                "https://www.portal-comercio.example/test/api/dispositivos/registrar.php",
+                urlServidor + "/test/api/dispositivos/registrar.php",
                 datos
             );
 
