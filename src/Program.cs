@@ -383,8 +383,8 @@ class Program
     }
 
     /// <summary>
-    /// Keys are generated only when both files are missing or either is missing; having just one
-    /// regenerates both, replacing the pair the server may already hold.
+    /// Keys are generated when either file is missing; having just one regenerates both, replacing
+    /// the pair the server may already hold.
     /// </summary>
     static void ObtenerOCrearClaves()
     {
